@@ -1,0 +1,23 @@
+namespace Perf10_VB_ADO.My
+{
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    internal sealed class MySettings : System.Configuration.ApplicationSettingsBase
+    {
+
+        private static MySettings defaultInstance = ((MySettings)(System.Configuration.ApplicationSettingsBase.Synchronized(new MySettings())));
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        public MySettings()
+        {
+        }
+
+        public static MySettings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+    }
+}
