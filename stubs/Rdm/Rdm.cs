@@ -173,6 +173,9 @@ namespace Raima.Rdm
                 // that the COMMIT statement ends.
                 if (!scalar && !autocommit && !inTransaction)
                     BeginTransaction();
+                // SQLite needs parentheses around an INSERT's VALUES list.
+                sql = Regex.Replace(sql, @"^(\s*INSERT\s+INTO\s+\S+\s+VALUES\s+)([^(].*)$", "$1($2)",
+                    RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 return Run(sql, parameters, scalar);
             }
             return 0;
@@ -180,9 +183,6 @@ namespace Raima.Rdm
 
         Object Run(String sql, IEnumerable<RdmParameter> parameters, bool scalar)
         {
-            // SQLite needs parentheses around an INSERT's VALUES list.
-            sql = Regex.Replace(sql, @"^(\s*INSERT\s+INTO\s+\S+\s+VALUES\s+)([^(].*)$", "$1($2)",
-                RegexOptions.IgnoreCase | RegexOptions.Singleline);
             using (SqliteCommand cmd = new SqliteCommand(sql, db))
             {
                 foreach (RdmParameter parameter in parameters)
