@@ -69,7 +69,7 @@ namespace Perf10_VB_ADO
         public static void AddRows(RdmConnection conn)
         {
             RdmCommand cmd = conn.CreateCommand();
-            cmd.CommandText = "INSERT INTO Simple VALUES :id, 0";
+            cmd.CommandText = "INSERT INTO Simple VALUES (:id, 0)";
             RdmParameter id = cmd.Parameters.Add("id", RdmType.Integer);
 
             //make a transaction to add these

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace Raima.Rdm
@@ -173,9 +172,6 @@ namespace Raima.Rdm
                 // that the COMMIT statement ends.
                 if (!scalar && !autocommit && !inTransaction)
                     BeginTransaction();
-                // SQLite needs parentheses around an INSERT's VALUES list.
-                sql = Regex.Replace(sql, @"^(\s*INSERT\s+INTO\s+\S+\s+VALUES\s+)([^(].*)$", "$1($2)",
-                    RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 return Run(sql, parameters, scalar);
             }
             return 0;
